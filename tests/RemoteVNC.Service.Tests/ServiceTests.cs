@@ -51,14 +51,25 @@ public sealed class ServiceTests : IDisposable
         Run("install-service", elsewhere, null);
         Assert.Equal(1, Run("mono-service", elsewhere, null));
 
-        Process.Start("ln", "-s \"" + elsewhere + "\" \"" + expected + "\"").WaitForExit();
+        // Mono's -d: resolves a linked folder to its target, so this one is refused as elsewhere;
+        // the linked application below is what reaches the reparse-point check.
+        Link(elsewhere, expected);
         Assert.Equal(1, Run("mono-service", expected, null));
         File.Delete(expected);
 
         Run("install-service", expected, null);
-        File.Delete(Path.Combine(expected, "ALVAVIA-Remote-VNC.exe"));
+        string application = Path.Combine(expected, "ALVAVIA-Remote-VNC.exe");
+        File.Delete(application);
+        Assert.Equal(1, Run("mono-service", expected, null));
+
+        Link(Path.Combine(elsewhere, "ALVAVIA-Remote-VNC.exe"), application);
         Assert.Equal(1, Run("mono-service", expected, null));
         Assert.False(File.Exists(applicationLog));
+    }
+
+    private static void Link(string target, string link)
+    {
+        Process.Start("ln", "-s \"" + target + "\" \"" + link + "\"").WaitForExit();
     }
 
     private string[] EventLogEntries()
